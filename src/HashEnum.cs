@@ -10,7 +10,7 @@ namespace PrilaNo
         [EnumKeyValueAttribute("MD5", "MD5")]
         MD5,
 
-        [EnumKeyValueAttribute("SHA1", "MD5")]
+        [EnumKeyValueAttribute("SHA1", "SHA1")]
         SHA1,
     }
 }

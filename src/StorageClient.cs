@@ -282,9 +282,7 @@ namespace PrilaNo
             {
                 try
                 {
-                    // Passing transferProgress.Invoke builds a delegate from the callback, so a
-                    // null callback throws here, before any request is made.
-                    response = this.UploadFile(objectName, streamFrom, transferBytesPerSecond, transferProgress.Invoke);
+                    response = this.UploadFile(objectName, streamFrom, transferBytesPerSecond, transferProgress);
                 }
                 finally
                 {
@@ -319,7 +317,7 @@ namespace PrilaNo
             {
                 try
                 {
-                    response = this.UploadFile(objectName, streamFrom, transferBytesPerSecond, imageQuality, transferProgress.Invoke);
+                    response = this.UploadFile(objectName, streamFrom, transferBytesPerSecond, imageQuality, transferProgress);
                 }
                 finally
                 {
@@ -954,7 +952,7 @@ namespace PrilaNo
 
                     fileLength = downloadResponse.FileLength;
                 }
-                while (fileLength > contentLength);
+                while (fileLength > contentLength + 1);
             }
 
             var fileInfoTemp = new FileInfo(tempFileName);
