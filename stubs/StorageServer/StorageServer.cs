@@ -108,7 +108,7 @@ namespace PrilaNo.Stubs
                 }
                 string path = Uri.UnescapeDataString(request.Url.AbsolutePath);
                 string objectName = Uri.UnescapeDataString(segments[2]);
-                var query = (request.Url.Query.TrimStart('?')).Split('&', StringSplitOptions.RemoveEmptyEntries)
+                var query = request.Url.Query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries)
                     .Select(part => part.Split('=', 2))
                     .ToDictionary(pair => pair[0], pair => pair.Length > 1 ? Uri.UnescapeDataString(pair[1]) : string.Empty);
 
@@ -261,8 +261,8 @@ namespace PrilaNo.Stubs
                 response.StatusCode = (int)HttpStatusCode.PartialContent;
                 response.Headers["Content-Range"] = string.Format("bytes {0}-{1}/{2}", start, end, stored.Data.Length);
             }
-            response.Headers["Content-MD5"] = Digest(new string('0', 32), stored.Data);
-            response.Headers["X-Cytator-Content-Hash"] = Digest(null, stored.Data);
+            response.Headers["Content-MD5"] = Convert.ToHexStringLower(MD5.HashData(stored.Data));
+            response.Headers["X-Cytator-Content-Hash"] = Convert.ToHexStringLower(SHA1.HashData(stored.Data));
             WriteBody(response, stored.Data, start, end - start + 1);
         }
 
