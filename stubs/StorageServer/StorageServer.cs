@@ -185,11 +185,13 @@ namespace PrilaNo.Stubs
             return Convert.ToHexStringLower(like != null && like.Length == 32 ? MD5.HashData(data) : SHA1.HashData(data));
         }
 
-        private static void CheckDigest(HttpListenerRequest request, byte[] data)
+        /// <summary>
+        /// A given digest must be the data's: 400 BadDigest otherwise.
+        /// </summary>
+        private static void CheckDigest(string expected, byte[] data)
         {
-            string expected = request.Headers["Content-MD5"];
             if (!string.IsNullOrEmpty(expected) && !string.Equals(Digest(expected, data), expected, StringComparison.OrdinalIgnoreCase))
-                throw Fail(HttpStatusCode.BadRequest, "BadDigest", "The body does not match its Content-MD5");
+                throw Fail(HttpStatusCode.BadRequest, "BadDigest", "The data does not match its digest");
         }
 
         private static byte[] ReadBody(HttpListenerRequest request)
@@ -219,7 +221,7 @@ namespace PrilaNo.Stubs
 
         private UploadResponse Put(HttpListenerRequest request, string path, string objectName, Dictionary<string, string> query, byte[] body)
         {
-            CheckDigest(request, body);
+            CheckDigest(request.Headers["Content-MD5"], body);
             var processing = new ImageProcessingRequest(query.GetValueOrDefault("q"), query.GetValueOrDefault("w"), query.GetValueOrDefault("h"));
             if (processing.JpegQualityRequest)
             {
@@ -287,7 +289,7 @@ namespace PrilaNo.Stubs
 
         private static UploadPartResponse AddPart(HttpListenerRequest request, Upload upload, int partNumber, byte[] body)
         {
-            CheckDigest(request, body);
+            CheckDigest(request.Headers["Content-MD5"], body);
             var part = new Part { Number = partNumber, Data = body, Hash = Digest(request.Headers["Content-MD5"], body) };
             string partId = Guid.NewGuid().ToString("N");
             upload.Parts[partId] = part;
@@ -309,8 +311,7 @@ namespace PrilaNo.Stubs
                 data.Write(part.Data, 0, part.Data.Length);
             }
             byte[] joined = data.ToArray();
-            if (!string.IsNullOrEmpty(upload.Digest) && !string.Equals(Digest(upload.Digest, joined), upload.Digest, StringComparison.OrdinalIgnoreCase))
-                throw Fail(HttpStatusCode.BadRequest, "BadDigest", "The joined parts do not match the upload's digest");
+            CheckDigest(upload.Digest, joined);
 
             var stored = new StoredObject { Data = joined, Key = Guid.NewGuid().ToString("N") };
             _objects[upload.Path] = stored;
