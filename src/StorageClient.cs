@@ -524,6 +524,7 @@ namespace PrilaNo
             #endregion
 
             Service.ServiceEndPointCollection.MarkStartEndPoint();
+            long streamStart = streamTo.CanSeek ? streamTo.Position : 0;
 
             do
             {
@@ -571,9 +572,11 @@ namespace PrilaNo
                 }
                 catch (Exception ex)
                 {
-                    // A retry resends the same range to whatever endpoint is current. Bytes that
-                    // were partly written to streamTo before the failure are not rewound here.
+                    // A retry resends the same range to whatever endpoint is current, so a seekable
+                    // streamTo is rewound over the bytes partly written before the failure.
                     Service.CatchResponseExceptionHandler(ex, ref tryAgain);
+                    if (streamTo.CanSeek)
+                        streamTo.Position = streamStart;
                 }
 
             } while (tryAgain);
@@ -675,6 +678,7 @@ namespace PrilaNo
             #endregion
 
             Service.ServiceEndPointCollection.MarkStartEndPoint();
+            long streamStart = streamTo != null && streamTo.CanSeek ? streamTo.Position : 0;
 
             do
             {
@@ -703,8 +707,8 @@ namespace PrilaNo
                             var fileReadLength = fileLength;
                             if (!infoOnly)
                             {
-                                // The whole body is copied in one pass. On a retry, bytes already
-                                // written to streamTo stay there.
+                                // The whole body is copied in one pass. On a retry, a seekable
+                                // streamTo is first rewound over the bytes already written.
                                 StreamUtil.WriteStreamToStream(httpResponse.GetResponseStream(), streamTo, 0, fileReadLength, transferBytesPerSecond, transferProgress);
                             }
                         }
@@ -722,6 +726,8 @@ namespace PrilaNo
                 catch (Exception ex)
                 {
                     Service.CatchResponseExceptionHandler(ex, ref tryAgain);
+                    if (streamTo != null && streamTo.CanSeek)
+                        streamTo.Position = streamStart;
                 }
 
             } while (tryAgain);

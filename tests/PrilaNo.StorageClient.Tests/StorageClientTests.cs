@@ -29,6 +29,30 @@ namespace PrilaNo.Tests
             return data;
         }
 
+        /// <summary>
+        /// Loses the connection once, after its first bytes are written, as a transfer that breaks midway.
+        /// </summary>
+        private class BreaksOnceStream : MemoryStream
+        {
+            private bool _broken;
+
+            public override void Write(byte[] buffer, int offset, int count)
+            {
+                base.Write(buffer, offset, _broken ? count : Math.Min(count, 5));
+                if (!_broken && (_broken = true))
+                    throw new IOException("connection lost");
+            }
+        }
+
+        /// <summary>
+        /// Two endpoints on the stand-in, so that a failed transfer is retried on the second.
+        /// </summary>
+        private StorageClient TwoEndpointClient()
+        {
+            var endpoints = new ServiceEndPointCollection { new ServiceEndPoint(_storage.Address), new ServiceEndPoint(_storage.Address) };
+            return new StorageClient("tests", "1.0", endpoints, "storage", "tests", TestStorage.AccessKey, TestStorage.SecretKey);
+        }
+
         [Fact]
         public async Task AutenticarUsuario_returns_the_verified_key_and_refuses_a_wrong_secret()
         {
@@ -110,6 +134,11 @@ namespace PrilaNo.Tests
             Assert.Equal(data.Length, response.FileLength);
             Assert.Equal(TestStorage.MD5Hex(data), response.ContentMD5);
             Assert.Equal(Convert.ToHexStringLower(SHA1.HashData(data)), response.ContentHash);
+
+            // A transfer that breaks midway is retried into the stream from where it began.
+            var retried = new BreaksOnceStream();
+            TwoEndpointClient().Download("d.bin", retried, 0, null);
+            Assert.Equal(data, retried.ToArray());
         }
 
         [Fact]
@@ -134,6 +163,9 @@ namespace PrilaNo.Tests
 
             Assert.Equal(data.Skip(10).Take(10), to.ToArray());
             Assert.Equal(100, response.FileLength);
+            var retried = new BreaksOnceStream();
+            TwoEndpointClient().DownloadChunk("chunk.bin", key, retried, 10, 19, 0, null);
+            Assert.Equal(data.Skip(10).Take(10), retried.ToArray());
             var ex = Assert.Throws<ServiceException>(() => _client.DownloadChunk("chunk.bin", "wrong", new MemoryStream(), 0, 9, 0, null));
             Assert.Equal(HttpStatusCode.Forbidden, ex.StatusCode);
         }
