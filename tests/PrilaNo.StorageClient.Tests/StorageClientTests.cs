@@ -45,11 +45,13 @@ namespace PrilaNo.Tests
         }
 
         /// <summary>
-        /// Two endpoints on the stand-in, so that a failed transfer is retried on the second.
+        /// A client that fails over across the given endpoints, in order.
         /// </summary>
-        private StorageClient TwoEndpointClient()
+        private static StorageClient ClientOn(params string[] addresses)
         {
-            var endpoints = new ServiceEndPointCollection { new ServiceEndPoint(_storage.Address), new ServiceEndPoint(_storage.Address) };
+            var endpoints = new ServiceEndPointCollection();
+            foreach (var address in addresses)
+                endpoints.Add(new ServiceEndPoint(address));
             return new StorageClient("tests", "1.0", endpoints, "storage", "tests", TestStorage.AccessKey, TestStorage.SecretKey);
         }
 
@@ -137,7 +139,7 @@ namespace PrilaNo.Tests
 
             // A transfer that breaks midway is retried into the stream from where it began.
             var retried = new BreaksOnceStream();
-            TwoEndpointClient().Download("d.bin", retried, 0, null);
+            ClientOn(_storage.Address, _storage.Address).Download("d.bin", retried, 0, null);
             Assert.Equal(data, retried.ToArray());
         }
 
@@ -164,7 +166,7 @@ namespace PrilaNo.Tests
             Assert.Equal(data.Skip(10).Take(10), to.ToArray());
             Assert.Equal(100, response.FileLength);
             var retried = new BreaksOnceStream();
-            TwoEndpointClient().DownloadChunk("chunk.bin", key, retried, 10, 19, 0, null);
+            ClientOn(_storage.Address, _storage.Address).DownloadChunk("chunk.bin", key, retried, 10, 19, 0, null);
             Assert.Equal(data.Skip(10).Take(10), retried.ToArray());
             var ex = Assert.Throws<ServiceException>(() => _client.DownloadChunk("chunk.bin", "wrong", new MemoryStream(), 0, 9, 0, null));
             Assert.Equal(HttpStatusCode.Forbidden, ex.StatusCode);
@@ -221,13 +223,11 @@ namespace PrilaNo.Tests
         public void A_call_moves_past_an_endpoint_that_is_down_and_ends_when_all_are()
         {
             string down = "http://127.0.0.1:" + TestStorage.FreePort() + "/";
-            var endpoints = new ServiceEndPointCollection { new ServiceEndPoint(down), new ServiceEndPoint(_storage.Address) };
-            var client = new StorageClient("tests", "1.0", endpoints, "storage", "tests", TestStorage.AccessKey, TestStorage.SecretKey);
+            var client = ClientOn(down, _storage.Address);
 
             Assert.Equal(TestStorage.AccessKey, client.AutenticarUsuario().AccessKey);
 
-            var allDown = new ServiceEndPointCollection { new ServiceEndPoint(down), new ServiceEndPoint(down) };
-            var stuck = new StorageClient("tests", "1.0", allDown, "storage", "tests", TestStorage.AccessKey, TestStorage.SecretKey);
+            var stuck = ClientOn(down, down);
             Assert.ThrowsAny<Exception>(() => stuck.UploadFile("x.bin", new MemoryStream(new byte[1]), 0, null));
             Assert.ThrowsAny<Exception>(() => stuck.DownloadInfo("x.bin"));
         }
