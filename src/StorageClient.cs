@@ -42,9 +42,7 @@ namespace PrilaNo
 
         public async System.Threading.Tasks.Task<InitializeMultipartUploadResponse> InitializeMultipartUploadAsync(string objectName, string contentMD5)
         {
-            var response = await Task.Factory.StartNew(() => InitializeMultipartUpload(objectName, contentMD5));
-
-            return response;
+            return await Task.Factory.StartNew(() => InitializeMultipartUpload(objectName, contentMD5));
         }
 
         public InitializeMultipartUploadResponse InitializeMultipartUpload(string objectName, string contentMD5)
@@ -58,9 +56,7 @@ namespace PrilaNo
             // parameter with GET lists uploads.
             string raw = UriUtil.CreateRequestParameters("uploads");
 
-            object response = Service.ExecuteReceive<InitializeMultipartUploadResponse>(method, objectName, raw, contentMD5);
-
-            return (InitializeMultipartUploadResponse)response;
+            return Service.ExecuteReceive<InitializeMultipartUploadResponse>(method, objectName, raw, contentMD5);
         }
         #endregion
 
@@ -68,9 +64,7 @@ namespace PrilaNo
 
         public async System.Threading.Tasks.Task<UploadFileResponse> UploadPartAsync(string objectName, Stream streamFrom, int partNumber, string uploadId, long transferred, long total, long transferBytesPerSecond, Action<TransferProgressEventArgs> transferProgress)
         {
-            var response = await Task.Factory.StartNew(() => UploadPart(objectName, streamFrom, partNumber, uploadId, transferred, total, transferBytesPerSecond, transferProgress));
-
-            return response;
+            return await Task.Factory.StartNew(() => UploadPart(objectName, streamFrom, partNumber, uploadId, transferred, total, transferBytesPerSecond, transferProgress));
         }
 
         public UploadFileResponse UploadPart(string objectName, Stream streamFrom, int partNumber, string uploadId, long notifyTransferred, long notifyTransferProgressTotal, long transferBytesPerSecond, Action<TransferProgressEventArgs> transferProgress)
@@ -218,9 +212,7 @@ namespace PrilaNo
 
         public async System.Threading.Tasks.Task<UploadResponse> CompleteMultipartUploadAsync(string objectName, string uploadId, CompleteMultipartUploadRequest parts)
         {
-            var response = await Task.Factory.StartNew(() => CompleteMultipartUpload(objectName, uploadId, parts));
-
-            return response;
+            return await Task.Factory.StartNew(() => CompleteMultipartUpload(objectName, uploadId, parts));
         }
 
         public UploadResponse CompleteMultipartUpload(string objectName, string uploadId, CompleteMultipartUploadRequest parts)
@@ -240,9 +232,7 @@ namespace PrilaNo
 
             // parts is sent as the request body, and uploadid tells the server which upload to
             // close.
-            object response = Service.Execute<CompleteMultipartUploadRequest, UploadResponse>(method, objectName, raw, parts);
-
-            return (UploadResponse)response;
+            return Service.Execute<CompleteMultipartUploadRequest, UploadResponse>(method, objectName, raw, parts);
         }
 
         #endregion
@@ -255,9 +245,7 @@ namespace PrilaNo
 
         public async System.Threading.Tasks.Task<UploadResponse> UploadFileAsync(string objectName, Stream streamFrom, long transferBytesPerSecond, Action<TransferProgressEventArgs> transferProgress)
         {
-            var response = await Task.Factory.StartNew(() => UploadFile(objectName, streamFrom, transferBytesPerSecond, transferProgress));
-
-            return response;
+            return await Task.Factory.StartNew(() => UploadFile(objectName, streamFrom, transferBytesPerSecond, transferProgress));
         }
 
         #endregion
@@ -266,9 +254,7 @@ namespace PrilaNo
 
         public async System.Threading.Tasks.Task<UploadResponse> UploadFileAsync(string objectName, string arquivoFisico, long transferBytesPerSecond, Action<TransferProgressEventArgs> transferProgress)
         {
-            var response = await Task.Factory.StartNew(() => UploadFile(objectName, arquivoFisico, transferBytesPerSecond, transferProgress));
-
-            return response;
+            return await Task.Factory.StartNew(() => UploadFile(objectName, arquivoFisico, transferBytesPerSecond, transferProgress));
         }
 
         #endregion
@@ -301,9 +287,7 @@ namespace PrilaNo
 
         public async System.Threading.Tasks.Task<UploadResponse> UploadFileAsync(string objectName, string arquivoFisico, long transferBytesPerSecond, int imageQuality, Action<TransferProgressEventArgs> transferProgress)
         {
-            var response = await Task.Factory.StartNew(() => UploadFile(objectName, arquivoFisico, transferBytesPerSecond, imageQuality, transferProgress));
-
-            return response;
+            return await Task.Factory.StartNew(() => UploadFile(objectName, arquivoFisico, transferBytesPerSecond, imageQuality, transferProgress));
         }
 
         #endregion
@@ -343,9 +327,7 @@ namespace PrilaNo
 
         public async System.Threading.Tasks.Task<UploadResponse> UploadFileAsync(string objectName, Stream streamFrom, long transferBytesPerSecond, int imageQuality, Action<TransferProgressEventArgs> transferProgress)
         {
-            var response = await Task.Factory.StartNew(() => UploadFile(objectName, streamFrom, transferBytesPerSecond, imageQuality, transferProgress));
-
-            return response;
+            return await Task.Factory.StartNew(() => UploadFile(objectName, streamFrom, transferBytesPerSecond, imageQuality, transferProgress));
         }
 
         #endregion
@@ -490,9 +472,7 @@ namespace PrilaNo
 
         public async System.Threading.Tasks.Task<DownloadResponse> DownloadChunkAsync(string objectName, string objectKey, Stream streamTo, long startRange, long endRange, long transferBytesPerSecond, Action<TransferProgressEventArgs> transferProgress)
         {
-            var response = await Task.Factory.StartNew(() => DownloadChunk(objectName, objectKey, streamTo, startRange, endRange, transferBytesPerSecond, transferProgress));
-
-            return response;
+            return await Task.Factory.StartNew(() => DownloadChunk(objectName, objectKey, streamTo, startRange, endRange, transferBytesPerSecond, transferProgress));
         }
 
         #endregion
@@ -611,9 +591,7 @@ namespace PrilaNo
 
         public async System.Threading.Tasks.Task<DownloadResponse> DownloadInfoAsync(string objectName)
         {
-            var response = await Task.Factory.StartNew(() => DownloadInfo(objectName));
-
-            return response;
+            return await Task.Factory.StartNew(() => DownloadInfo(objectName));
         }
 
         #endregion
@@ -632,9 +610,7 @@ namespace PrilaNo
 
         public async System.Threading.Tasks.Task<DownloadResponse> DownloadAsync(string objectName, Stream streamTo, long transferBytesPerSecond, Action<TransferProgressEventArgs> transferProgress)
         {
-            var response = await Task.Factory.StartNew(() => Download(objectName, streamTo, transferBytesPerSecond, transferProgress));
-
-            return response;
+            return await Task.Factory.StartNew(() => Download(objectName, streamTo, transferBytesPerSecond, transferProgress));
         }
 
         #endregion
@@ -704,12 +680,11 @@ namespace PrilaNo
                             response.ContentMD5 = httpResponse.Headers["Content-MD5"] ?? String.Empty;
                             response.ContentHash = httpResponse.Headers["X-Cytator-Content-Hash"] ?? String.Empty;
 
-                            var fileReadLength = fileLength;
                             if (!infoOnly)
                             {
                                 // The whole body is copied in one pass. On a retry, a seekable
                                 // streamTo is first rewound over the bytes already written.
-                                StreamUtil.WriteStreamToStream(httpResponse.GetResponseStream(), streamTo, 0, fileReadLength, transferBytesPerSecond, transferProgress);
+                                StreamUtil.WriteStreamToStream(httpResponse.GetResponseStream(), streamTo, 0, fileLength, transferBytesPerSecond, transferProgress);
                             }
                         }
                         else
@@ -747,9 +722,7 @@ namespace PrilaNo
 
         public async System.Threading.Tasks.Task<ListMultipartUploadResponse> ListMultipartUploadAsync(string objectName)
         {
-            var response = await Task.Factory.StartNew(() => ListMultipartUpload(objectName));
-
-            return response;
+            return await Task.Factory.StartNew(() => ListMultipartUpload(objectName));
         }
 
         #endregion
@@ -765,9 +738,7 @@ namespace PrilaNo
 
             string raw = UriUtil.CreateRequestParameters("uploads");
 
-            object response = Service.ExecuteReceive<ListMultipartUploadResponse>(method, objectName, raw);
-
-            return (ListMultipartUploadResponse)response;
+            return Service.ExecuteReceive<ListMultipartUploadResponse>(method, objectName, raw);
         }
 
         #endregion
@@ -780,9 +751,7 @@ namespace PrilaNo
 
         public async System.Threading.Tasks.Task<ListPartResponse> ListPartsAsync(string objectName, string uploadId)
         {
-            var response = await Task.Factory.StartNew(() => this.ListParts(objectName, uploadId));
-
-            return response;
+            return await Task.Factory.StartNew(() => this.ListParts(objectName, uploadId));
         }
 
         #endregion
@@ -801,9 +770,7 @@ namespace PrilaNo
 
             string raw = UriUtil.CreateRequestParameters(UriUtil.Format("uploadid={0}", uploadId));
 
-            object response = Service.ExecuteReceive<ListPartResponse>(method, objectName, raw);
-
-            return (ListPartResponse)response;
+            return Service.ExecuteReceive<ListPartResponse>(method, objectName, raw);
         }
 
         #endregion
@@ -867,9 +834,7 @@ namespace PrilaNo
 
         public async System.Threading.Tasks.Task<LoginResponse> AutenticarUsuarioAsync()
         {
-            var response = await Task.Factory.StartNew(() => AutenticarUsuario());
-
-            return response;
+            return await Task.Factory.StartNew(() => AutenticarUsuario());
         }
 
         #endregion
@@ -880,9 +845,7 @@ namespace PrilaNo
             // Login is requested as an object named "login" on the same service path.
             const string objectName = "login";
 
-            object response = Service.ExecuteReceive<LoginResponse>(method, objectName);
-
-            return (LoginResponse)response;
+            return Service.ExecuteReceive<LoginResponse>(method, objectName);
         }
 
         #endregion
@@ -893,9 +856,7 @@ namespace PrilaNo
 
         public async System.Threading.Tasks.Task<DownloadFileResponse> DownloadFileAsync(string destinationFolder, string objectName, string objectKey, bool replaceExistingFile, long transferBytesPerSecond, Action<TransferProgressEventArgs> transferProgress)
         {
-            var response = await Task.Factory.StartNew(() => DownloadFile(destinationFolder, objectName, objectKey, replaceExistingFile, transferBytesPerSecond, transferProgress));
-
-            return response;
+            return await Task.Factory.StartNew(() => DownloadFile(destinationFolder, objectName, objectKey, replaceExistingFile, transferBytesPerSecond, transferProgress));
         }
 
         #endregion
@@ -926,8 +887,6 @@ namespace PrilaNo
                 throw new ArgumentException("O nome do objeto aponta para fora da pasta de destino", "objectName");
 
             Directory.CreateDirectory(destinationFolder);
-            const FileMode tempFileMode = FileMode.OpenOrCreate;
-            const FileAccess tempFileAccess = FileAccess.ReadWrite;
 
             var contentHash = string.Empty;
             long fileLength = 0;
@@ -935,7 +894,7 @@ namespace PrilaNo
             // OpenOrCreate with FileShare.None keeps any bytes already on disk from an earlier,
             // interrupted call and stops another process from writing to the same temp file while
             // chunks are appended.
-            using (Stream tempFileStream = new FileStream(tempFileName, tempFileMode, tempFileAccess, FileShare.None, 8192, false))
+            using (Stream tempFileStream = new FileStream(tempFileName, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None, 8192, false))
             {
                 // Seeking to the end makes new chunks append after existing bytes. contentLength
                 // becomes the index of the last byte already held. For an empty file it is -1; for
