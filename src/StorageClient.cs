@@ -40,7 +40,7 @@ namespace PrilaNo
 
         #region InitializeMultipartUpload
 
-        public async System.Threading.Tasks.Task<InitializeMultipartUploadResponse> InitializeMultipartUploadAsync(string objectName, string contentMD5)
+        public async Task<InitializeMultipartUploadResponse> InitializeMultipartUploadAsync(string objectName, string contentMD5)
         {
             return await Task.Factory.StartNew(() => InitializeMultipartUpload(objectName, contentMD5));
         }
@@ -62,7 +62,7 @@ namespace PrilaNo
 
         #region Partes do Multipart Upload
 
-        public async System.Threading.Tasks.Task<UploadFileResponse> UploadPartAsync(string objectName, Stream streamFrom, int partNumber, string uploadId, long transferred, long total, long transferBytesPerSecond, Action<TransferProgressEventArgs> transferProgress)
+        public async Task<UploadFileResponse> UploadPartAsync(string objectName, Stream streamFrom, int partNumber, string uploadId, long transferred, long total, long transferBytesPerSecond, Action<TransferProgressEventArgs> transferProgress)
         {
             return await Task.Factory.StartNew(() => UploadPart(objectName, streamFrom, partNumber, uploadId, transferred, total, transferBytesPerSecond, transferProgress));
         }
@@ -210,7 +210,7 @@ namespace PrilaNo
 
         #region Finalizar Multipart Upload
 
-        public async System.Threading.Tasks.Task<UploadResponse> CompleteMultipartUploadAsync(string objectName, string uploadId, CompleteMultipartUploadRequest parts)
+        public async Task<UploadResponse> CompleteMultipartUploadAsync(string objectName, string uploadId, CompleteMultipartUploadRequest parts)
         {
             return await Task.Factory.StartNew(() => CompleteMultipartUpload(objectName, uploadId, parts));
         }
@@ -243,7 +243,7 @@ namespace PrilaNo
 
         #region Upload Arquivo Completo De Forma Assíncrona
 
-        public async System.Threading.Tasks.Task<UploadResponse> UploadFileAsync(string objectName, Stream streamFrom, long transferBytesPerSecond, Action<TransferProgressEventArgs> transferProgress)
+        public async Task<UploadResponse> UploadFileAsync(string objectName, Stream streamFrom, long transferBytesPerSecond, Action<TransferProgressEventArgs> transferProgress)
         {
             return await Task.Factory.StartNew(() => UploadFile(objectName, streamFrom, transferBytesPerSecond, transferProgress));
         }
@@ -252,7 +252,7 @@ namespace PrilaNo
 
         #region Upload Arquivo Completo De Forma Assíncrona
 
-        public async System.Threading.Tasks.Task<UploadResponse> UploadFileAsync(string objectName, string arquivoFisico, long transferBytesPerSecond, Action<TransferProgressEventArgs> transferProgress)
+        public async Task<UploadResponse> UploadFileAsync(string objectName, string arquivoFisico, long transferBytesPerSecond, Action<TransferProgressEventArgs> transferProgress)
         {
             return await Task.Factory.StartNew(() => UploadFile(objectName, arquivoFisico, transferBytesPerSecond, transferProgress));
         }
@@ -285,7 +285,7 @@ namespace PrilaNo
 
         #region Upload Arquivo Completo De Forma Assíncrona Com Qualidade De Imagem
 
-        public async System.Threading.Tasks.Task<UploadResponse> UploadFileAsync(string objectName, string arquivoFisico, long transferBytesPerSecond, int imageQuality, Action<TransferProgressEventArgs> transferProgress)
+        public async Task<UploadResponse> UploadFileAsync(string objectName, string arquivoFisico, long transferBytesPerSecond, int imageQuality, Action<TransferProgressEventArgs> transferProgress)
         {
             return await Task.Factory.StartNew(() => UploadFile(objectName, arquivoFisico, transferBytesPerSecond, imageQuality, transferProgress));
         }
@@ -325,7 +325,7 @@ namespace PrilaNo
 
         #region Upload Arquivo Completo De Forma Assíncrona Com Qualidade De Imagem
 
-        public async System.Threading.Tasks.Task<UploadResponse> UploadFileAsync(string objectName, Stream streamFrom, long transferBytesPerSecond, int imageQuality, Action<TransferProgressEventArgs> transferProgress)
+        public async Task<UploadResponse> UploadFileAsync(string objectName, Stream streamFrom, long transferBytesPerSecond, int imageQuality, Action<TransferProgressEventArgs> transferProgress)
         {
             return await Task.Factory.StartNew(() => UploadFile(objectName, streamFrom, transferBytesPerSecond, imageQuality, transferProgress));
         }
@@ -470,7 +470,7 @@ namespace PrilaNo
 
         #region DownloadChunk Assíncrono
 
-        public async System.Threading.Tasks.Task<DownloadResponse> DownloadChunkAsync(string objectName, string objectKey, Stream streamTo, long startRange, long endRange, long transferBytesPerSecond, Action<TransferProgressEventArgs> transferProgress)
+        public async Task<DownloadResponse> DownloadChunkAsync(string objectName, string objectKey, Stream streamTo, long startRange, long endRange, long transferBytesPerSecond, Action<TransferProgressEventArgs> transferProgress)
         {
             return await Task.Factory.StartNew(() => DownloadChunk(objectName, objectKey, streamTo, startRange, endRange, transferBytesPerSecond, transferProgress));
         }
@@ -589,7 +589,7 @@ namespace PrilaNo
 
         #region DownloadInfo Assíncrono
 
-        public async System.Threading.Tasks.Task<DownloadResponse> DownloadInfoAsync(string objectName)
+        public async Task<DownloadResponse> DownloadInfoAsync(string objectName)
         {
             return await Task.Factory.StartNew(() => DownloadInfo(objectName));
         }
@@ -608,7 +608,7 @@ namespace PrilaNo
 
         #region Download Assíncrono
 
-        public async System.Threading.Tasks.Task<DownloadResponse> DownloadAsync(string objectName, Stream streamTo, long transferBytesPerSecond, Action<TransferProgressEventArgs> transferProgress)
+        public async Task<DownloadResponse> DownloadAsync(string objectName, Stream streamTo, long transferBytesPerSecond, Action<TransferProgressEventArgs> transferProgress)
         {
             return await Task.Factory.StartNew(() => Download(objectName, streamTo, transferBytesPerSecond, transferProgress));
         }
@@ -720,7 +720,7 @@ namespace PrilaNo
 
         #region ListMultipartUpload Assíncrono
 
-        public async System.Threading.Tasks.Task<ListMultipartUploadResponse> ListMultipartUploadAsync(string objectName)
+        public async Task<ListMultipartUploadResponse> ListMultipartUploadAsync(string objectName)
         {
             return await Task.Factory.StartNew(() => ListMultipartUpload(objectName));
         }
@@ -749,7 +749,7 @@ namespace PrilaNo
 
         #region ListParts Assíncrono
 
-        public async System.Threading.Tasks.Task<ListPartResponse> ListPartsAsync(string objectName, string uploadId)
+        public async Task<ListPartResponse> ListPartsAsync(string objectName, string uploadId)
         {
             return await Task.Factory.StartNew(() => this.ListParts(objectName, uploadId));
         }
@@ -780,7 +780,7 @@ namespace PrilaNo
         #region Abortar Multipart Upload
 
         #region Abortar Assíncrono
-        public async System.Threading.Tasks.Task AbortMultipartUploadAsync(string objectName, string uploadId)
+        public async Task AbortMultipartUploadAsync(string objectName, string uploadId)
         {
             await Task.Factory.StartNew(() => this.AbortMultipartUpload(objectName, uploadId));
         }
@@ -810,7 +810,7 @@ namespace PrilaNo
 
         #region DeleteFile Assíncrono
 
-        public async System.Threading.Tasks.Task DeleteFileAsync(string objectName)
+        public async Task DeleteFileAsync(string objectName)
         {
             await Task.Factory.StartNew(() => this.DeleteFile(objectName));
         }
@@ -832,7 +832,7 @@ namespace PrilaNo
 
         #region Autenticar Assíncrono
 
-        public async System.Threading.Tasks.Task<LoginResponse> AutenticarUsuarioAsync()
+        public async Task<LoginResponse> AutenticarUsuarioAsync()
         {
             return await Task.Factory.StartNew(() => AutenticarUsuario());
         }
@@ -854,7 +854,7 @@ namespace PrilaNo
 
         #region Download Assíncrono
 
-        public async System.Threading.Tasks.Task<DownloadFileResponse> DownloadFileAsync(string destinationFolder, string objectName, string objectKey, bool replaceExistingFile, long transferBytesPerSecond, Action<TransferProgressEventArgs> transferProgress)
+        public async Task<DownloadFileResponse> DownloadFileAsync(string destinationFolder, string objectName, string objectKey, bool replaceExistingFile, long transferBytesPerSecond, Action<TransferProgressEventArgs> transferProgress)
         {
             return await Task.Factory.StartNew(() => DownloadFile(destinationFolder, objectName, objectKey, replaceExistingFile, transferBytesPerSecond, transferProgress));
         }
