@@ -425,16 +425,16 @@ namespace PrilaNo
 
                     #region Get Response From HttpWebRequest
 
-                    using (var response1 = Service.GetHttpWebResponse(request))
+                    using (var httpResponse = Service.GetHttpWebResponse(request))
                     {
-                        if (response1.StatusCode == HttpStatusCode.OK)
+                        if (httpResponse.StatusCode == HttpStatusCode.OK)
                         {
-                            response = Service.GetObjectByResponse<UploadResponse>(response1);
+                            response = Service.GetObjectByResponse<UploadResponse>(httpResponse);
                         }
                         else
                         {
-                            var error = Service.GetObjectByResponse<Error>(response1);
-                            throw new ServiceException(response1.StatusCode, error);
+                            var error = Service.GetObjectByResponse<Error>(httpResponse);
+                            throw new ServiceException(httpResponse.StatusCode, error);
                         }
                     }
 
@@ -932,21 +932,21 @@ namespace PrilaNo
 
             if (!string.IsNullOrEmpty(contentHash))
             {
-                string hasCalculatedMD5 = string.Empty;
+                string calculatedHash = string.Empty;
                 // A 32-character hash is taken to be hexadecimal MD5. Any other length is checked
                 // with SHA-1, so the branch depends on the length of the server's hash string.
                 if (contentHash.Length == 32)
                 {
-                    hasCalculatedMD5 = HashUtil.CalculateMD5FromFile(tempFileName);
+                    calculatedHash = HashUtil.CalculateMD5FromFile(tempFileName);
                 }
                 else
                 {
-                    hasCalculatedMD5 = HashUtil.CalculateHashFromFile(SHA1.Create(), tempFileName);
+                    calculatedHash = HashUtil.CalculateHashFromFile(SHA1.Create(), tempFileName);
                 }
 
                 // The comparison is ordinal and case-sensitive, so the computed hash and the
                 // server value have to use the same letter case.
-                if (!hasCalculatedMD5.Equals(contentHash))
+                if (!calculatedHash.Equals(contentHash))
                 {
                     // On a mismatch the temp file is deleted, not kept for resuming, so the next
                     // attempt downloads the whole file again.
@@ -958,19 +958,19 @@ namespace PrilaNo
 
             // The final name is built from the raw object name. The folder check above has already
             // rejected names that resolve outside destinationFolder.
-            var fileName1 = destinationFolder + objectName;
+            var destinationFileName = destinationFolder + objectName;
 
             if (replaceExistingFile)
-                FileUtil.ExcluirArquivo(fileName1);
+                FileUtil.ExcluirArquivo(destinationFileName);
             else
-                fileName1 = FileUtil.VersionarNomeArquivoSeNecessario(fileName1);
+                destinationFileName = FileUtil.VersionarNomeArquivoSeNecessario(destinationFileName);
 
             // File.Move runs only after the hash check, so a file under the final name has always
             // passed verification whenever the server sent a hash.
-            File.Move(tempFileName, fileName1);
+            File.Move(tempFileName, destinationFileName);
 
             var response = new DownloadFileResponse();
-            response.FileName = fileName1;
+            response.FileName = destinationFileName;
 
             // When no hash came back, contentHash is empty and ends up in ContentHash.
             if (contentHash.Length == 32)
