@@ -7,10 +7,10 @@ namespace PrilaNo
         /// <summary>
         /// The first attribute value is the key and the second is the display value.
         /// </summary>
-        [EnumKeyValueAttribute("MD5", "MD5")]
+        [EnumKeyValue("MD5", "MD5")]
         MD5,
 
-        [EnumKeyValueAttribute("SHA1", "SHA1")]
+        [EnumKeyValue("SHA1", "SHA1")]
         SHA1,
     }
 }

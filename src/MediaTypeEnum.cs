@@ -7,10 +7,10 @@ namespace PrilaNo
         /// <summary>
         /// The single-letter keys "I" and "V" are the codes for the two media types.
         /// </summary>
-        [EnumKeyValueAttribute("I", "Image")]
+        [EnumKeyValue("I", "Image")]
         Image,
 
-        [EnumKeyValueAttribute("V", "Video")]
+        [EnumKeyValue("V", "Video")]
         Video
     }
 }

@@ -714,7 +714,7 @@ namespace PrilaNo
 
         #endregion
 
-        #region Mutipart Tools
+        #region Multipart Tools
 
         #region ListMultipartUpload
 
@@ -876,8 +876,8 @@ namespace PrilaNo
 
             // A trailing separator is added so that the plain concatenations below form paths
             // inside the folder.
-            if (!destinationFolder.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString(), StringComparison.CurrentCultureIgnoreCase))
-                destinationFolder = destinationFolder + System.IO.Path.DirectorySeparatorChar.ToString();
+            if (!destinationFolder.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.CurrentCultureIgnoreCase))
+                destinationFolder = destinationFolder + Path.DirectorySeparatorChar.ToString();
 
             var tempFileName = destinationFolder + fileName;
 
