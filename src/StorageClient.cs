@@ -555,7 +555,7 @@ namespace PrilaNo
                     // A retry resends the same range to whatever endpoint is current, so a seekable
                     // streamTo is rewound over the bytes partly written before the failure.
                     Service.CatchResponseExceptionHandler(ex, ref tryAgain);
-                    if (streamTo.CanSeek)
+                    if (tryAgain && streamTo.CanSeek)
                         streamTo.Position = streamStart;
                 }
 
@@ -701,7 +701,7 @@ namespace PrilaNo
                 catch (Exception ex)
                 {
                     Service.CatchResponseExceptionHandler(ex, ref tryAgain);
-                    if (streamTo != null && streamTo.CanSeek)
+                    if (tryAgain && streamTo != null && streamTo.CanSeek)
                         streamTo.Position = streamStart;
                 }
 
