@@ -38,9 +38,14 @@ namespace PrilaNo.Tests
 
             public override void Write(byte[] buffer, int offset, int count)
             {
-                base.Write(buffer, offset, _broken ? count : Math.Min(count, 5));
-                if (!_broken && (_broken = true))
-                    throw new IOException("connection lost");
+                if (_broken)
+                {
+                    base.Write(buffer, offset, count);
+                    return;
+                }
+                _broken = true;
+                base.Write(buffer, offset, Math.Min(count, 5));
+                throw new IOException("connection lost");
             }
         }
 
